@@ -230,6 +230,9 @@ namespace Jaltetro.Core
 
 			var interop = new WindowInteropHelper(this.mainWindow);
 			OpenExternProcess("Jaltetro.Exe.exe", adjusmbo);
+			// A failed start leaves the killed child in the slot, and its window is gone.
+			if (AppProcesses[adjusmbo.Id] == lastProcess)
+				return;
 
 			// Id is the core's position in jaltetroCores, assigned at the first launch, so it also
 			// indexes AppProcesses.
@@ -347,8 +350,11 @@ namespace Jaltetro.Core
 					AppProcesses[i] = Process.Start(pinfo);
 					// Give the process time to open before embedding.
 					AppProcesses[i].WaitForInputIdle();
-					// Wait for the window to be created
-					while (AppProcesses[i].MainWindowHandle == IntPtr.Zero)
+					// Wait for the window to be created, but not for a child that has exited or still
+					// has none after ten seconds
+					var waiting = Stopwatch.StartNew();
+					while (AppProcesses[i].MainWindowHandle == IntPtr.Zero && !AppProcesses[i].HasExited &&
+					       waiting.ElapsedMilliseconds < 10000)
 					{
 						System.Threading.Thread.Sleep(5);
 					}
@@ -362,6 +368,8 @@ namespace Jaltetro.Core
 			}
 			catch (Exception)
 			{
+				// The caller is told that a child could not be started.
+				throw;
 			}
 		}
 
@@ -381,8 +389,11 @@ namespace Jaltetro.Core
 				AppProcesses[adjusmbo.Id] = Process.Start(pinfo);
 				// Give the process time to open before embedding.
 				AppProcesses[adjusmbo.Id].WaitForInputIdle();
-				// Wait for the window to be created
-				while (AppProcesses[adjusmbo.Id].MainWindowHandle == IntPtr.Zero)
+				// Wait for the window to be created, but not for a child that has exited or still has
+				// none after ten seconds
+				var waiting = Stopwatch.StartNew();
+				while (AppProcesses[adjusmbo.Id].MainWindowHandle == IntPtr.Zero && !AppProcesses[adjusmbo.Id].HasExited &&
+				       waiting.ElapsedMilliseconds < 10000)
 				{
 					System.Threading.Thread.Sleep(5);
 				}

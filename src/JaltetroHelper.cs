@@ -209,10 +209,10 @@ namespace Jaltetro.Core
 			}
 		}
 
-		private void Update(JaltetroCore adjusmbo)
+		private void Update(JaltetroCore core)
 		{
 			//Old process kill
-			var lastProcess = adjusmbo.Process;
+			var lastProcess = core.Process;
 			if (lastProcess != null && lastProcess.MainWindowHandle != IntPtr.Zero)
 			{
 				try
@@ -229,14 +229,14 @@ namespace Jaltetro.Core
 			GC.WaitForPendingFinalizers();
 
 			var interop = new WindowInteropHelper(this.mainWindow);
-			OpenExternProcess("Jaltetro.Exe.exe", adjusmbo);
+			OpenExternProcess("Jaltetro.Exe.exe", core);
 			// A failed start leaves the killed child in the slot, and its window is gone.
-			if (AppProcesses[adjusmbo.Id] == lastProcess)
+			if (AppProcesses[core.Id] == lastProcess)
 				return;
 
 			// Id is the core's position in jaltetroCores, assigned at the first launch, so it also
 			// indexes AppProcesses.
-			int index = adjusmbo.Id;
+			int index = core.Id;
 
 			var content = $"{jaltetroCores[index].Width} {jaltetroCores[index].Height} " +
 			              $"{jaltetroCores[index].ApplicationId} {interop.Handle} {sleepTime} " +
@@ -373,7 +373,7 @@ namespace Jaltetro.Core
 			}
 		}
 
-		private void OpenExternProcess(string _appFilename, JaltetroCore adjusmbo)
+		private void OpenExternProcess(string _appFilename, JaltetroCore core)
 		{
 			try
 			{
@@ -386,20 +386,20 @@ namespace Jaltetro.Core
 
 
 				// Only this core's slot is replaced. The other children keep running untouched.
-				AppProcesses[adjusmbo.Id] = Process.Start(pinfo);
+				AppProcesses[core.Id] = Process.Start(pinfo);
 				// Give the process time to open before embedding.
-				AppProcesses[adjusmbo.Id].WaitForInputIdle();
+				AppProcesses[core.Id].WaitForInputIdle();
 				// Wait for the window to be created, but not for a child that has exited or still has
 				// none after ten seconds
 				var waiting = Stopwatch.StartNew();
-				while (AppProcesses[adjusmbo.Id].MainWindowHandle == IntPtr.Zero && !AppProcesses[adjusmbo.Id].HasExited &&
+				while (AppProcesses[core.Id].MainWindowHandle == IntPtr.Zero && !AppProcesses[core.Id].HasExited &&
 				       waiting.ElapsedMilliseconds < 10000)
 				{
 					System.Threading.Thread.Sleep(5);
 				}
 
 
-				jaltetroCores[adjusmbo.Id].Process = AppProcesses[adjusmbo.Id];
+				jaltetroCores[core.Id].Process = AppProcesses[core.Id];
 			}
 			catch (Exception)
 			{

@@ -34,9 +34,7 @@ namespace Jaltetro.Core
 		/// </summary>
 		public JaltetroHelper(int sleepTimeSeconds, string applicationName, string version, params JaltetroCore[] jaltetros)
 		{
-			var window = Application.Current.MainWindow;
-
-			this.mainWindow = window;
+			this.mainWindow = Application.Current.MainWindow;
 			this.jaltetroCores = jaltetros;
 			this.sleepTime = sleepTimeSeconds;
 			this.ApplicationName = applicationName;
@@ -268,13 +266,11 @@ namespace Jaltetro.Core
 			// the child to handle it.
 			Task.Run(() =>
 			{
-				var currentIndex = index;
-
-					Win32API.SendMessage(
-						AppProcesses[currentIndex].MainWindowHandle,
-						74,
-						0,
-						ref cds);
+				Win32API.SendMessage(
+					AppProcesses[index].MainWindowHandle,
+					74,
+					0,
+					ref cds);
 			});
 		}
 

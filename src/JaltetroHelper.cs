@@ -198,12 +198,11 @@ namespace Jaltetro.Core
 				Win32API.MoveWindow(AppProcesses[i].MainWindowHandle, jaltetroCores[i].Left, jaltetroCores[i].Top,
 					jaltetroCores[i].Width, jaltetroCores[i].Height, true);
 
-				if (i < AppProcesses.Length)
-					Win32API.SendMessage(
-						AppProcesses[i].MainWindowHandle,
-						74,
-						0,
-						ref cds);
+				Win32API.SendMessage(
+					AppProcesses[i].MainWindowHandle,
+					74,
+					0,
+					ref cds);
 			}
 		}
 
